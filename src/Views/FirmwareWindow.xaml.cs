@@ -296,7 +296,7 @@ namespace IxbeRia.Views
                 {
                     // dm_ctrl 3 is sent only after an automatic entry. Recover leaves the board as
                     // the user connected it.
-                    _serial.SendString("\rva dm_ctrl 3\r\r");
+                    _serial.SendString("\r" + _state.RemoteAddress + "va dm_ctrl 3\r\r");
                     await Task.Delay(1200);
                 }
 

@@ -25,6 +25,10 @@ public sealed class TextEditor : Control
     private readonly DockPanel _root;
     private readonly LineNumberMargin _lineNumbers;
 
+    // Its own style key: no theme template may replace the panel added below.
+    static TextEditor() =>
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(TextEditor), new FrameworkPropertyMetadata(typeof(TextEditor)));
+
     public TextEditor()
     {
         TextArea = new TextArea();

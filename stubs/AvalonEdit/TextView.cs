@@ -8,8 +8,8 @@ using ICSharpCode.AvalonEdit.Document;
 
 namespace ICSharpCode.AvalonEdit.Rendering;
 
-/// <summary>Background renderers are drawn under the text, Text ones over it.</summary>
-public enum KnownLayer { Background, Text }
+/// <summary>Renderers are drawn under the text.</summary>
+public enum KnownLayer { Background }
 
 public interface IBackgroundRenderer
 {
@@ -131,11 +131,8 @@ public sealed class TextView : FrameworkElement
 
         // Renderers work in line coordinates (line 1 at y = 0), so shift to where the text starts.
         drawingContext.PushTransform(new TranslateTransform(0, TextOrigin.Y));
-        foreach (var renderer in BackgroundRenderers.Where(r => r.Layer == KnownLayer.Background))
-            renderer.Draw(this, drawingContext);
+        foreach (var renderer in BackgroundRenderers) renderer.Draw(this, drawingContext);
         foreach (var line in _visualLines) DrawLine(drawingContext, line);
-        foreach (var renderer in BackgroundRenderers.Where(r => r.Layer == KnownLayer.Text))
-            renderer.Draw(this, drawingContext);
         drawingContext.Pop();
     }
 

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         _serial.DataSent += text => AppendLog(text, "T.Text");
         _serial.ConnectionChanged += UpdateConnectionStatus;
         _serial.PortLost += () => LabelStatus.Text = LocalizationService.T("Main.Msg.PortLost");
-        _serial.SystemSuspending += () => AppendLog(LocalizationService.T("Main.Msg.Suspending") + "\r", "T.Mute");
+        _serial.SystemSuspending += () => AppendLog("\r" + LocalizationService.T("Main.Msg.Suspending") + "\r", "T.Mute");
         _software.UploadProgress += p => ProgressUpload.Value = p;
         _software.ReadCompleted += OnReadCompleted;
         _software.ReadFailed += () => MessageBox.Show(this, LocalizationService.T("Main.Msg.ReadFailed"));

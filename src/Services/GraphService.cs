@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Windows.Threading;
 using IxbeRia.Models;
+using static IxbeRia.Services.RegisterService;
 
 namespace IxbeRia.Services;
 
@@ -11,10 +12,6 @@ namespace IxbeRia.Services;
 /// </summary>
 public sealed class GraphService : IDisposable
 {
-    static readonly char[] LineEnds = { '\r', '\n' };
-    static readonly char[] Blanks = { ' ', '\t' };
-    const StringSplitOptions Clean = StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries;
-
     readonly SerialService _serial;
     readonly AppState _state;
     readonly DispatcherTimer _timeout;

@@ -12,9 +12,9 @@ namespace IxbeRia.Services;
 public sealed class RegisterService : IDisposable
 {
     const char VT = '\v';
-    static readonly char[] LineEnds = { '\r', '\n' };
-    static readonly char[] Blanks = { ' ', '\t' };
-    const StringSplitOptions Clean = StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries;
+    internal static readonly char[] LineEnds = { '\r', '\n' };
+    internal static readonly char[] Blanks = { ' ', '\t' };
+    internal const StringSplitOptions Clean = StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries;
     static readonly TimeSpan ValueTimeout = TimeSpan.FromSeconds(2);
 
     readonly SerialService _serial;

@@ -183,6 +183,8 @@ public sealed class SerialService : IDisposable
             if (_port.IsOpen) { _port.Write("\r"); _rxTimer.Start();  ConnectionChanged?.Invoke(); return true; }
         }
         catch { TryClose(); }
+        // A connection open before the call is closed by now, so listeners are told.
+        ConnectionChanged?.Invoke();
         return false;
     }
 

@@ -277,11 +277,14 @@ public partial class GraphWindow : Window
         var pts = _lastData.Points;
         int bestIdx = 0;
         double bestDist = double.MaxValue;
-        // This is a linear scan that compares only the time of each sample with the cursor X
-        // coordinate. The first sample wins a tie.
+        bool xy = CheckXYMode.IsChecked == true;
+        // This is a linear scan. In time mode it compares only the time of each sample with the
+        // cursor X coordinate; in X-Y mode the curve can turn back, so each plotted point is
+        // measured in pixels from the cursor. The first sample wins a tie.
         for (int i = 0; i < pts.Count; i++)
         {
-            var d = Math.Abs(pts[i].Time - coords.X);
+            var d = xy ? pixel.DistanceFrom(Plot.Plot.GetPixel(new Coordinates(pts[i].V1, pts[i].V2)))
+                       : Math.Abs(pts[i].Time - coords.X);
             if (d < bestDist) { bestDist = d; bestIdx = i; }
         }
         var q = pts[bestIdx];

@@ -131,9 +131,9 @@ public partial class ScriptHelperWindow : Window
 
     private void Open_Click(object sender, RoutedEventArgs e)
     {
-        // A save prompted here can be declined or cancelled; the dialog still opens either way, so
-        // unsaved edits may be replaced by the loaded file.
-        PromptSaveIfModified();
+        // A save prompted here can be declined, and the dialog still opens; a cancelled or failed
+        // save stops here, so the edits are not replaced by the loaded file.
+        if (!PromptSaveIfModified()) return;
         var dialog = new OpenFileDialog
         {
             Filter = $"{LocalizationService.T("Common.Filter.TextFile")}|{LocalizationService.T("Common.Filter.AllFiles")}",
@@ -148,7 +148,7 @@ public partial class ScriptHelperWindow : Window
 
     private void Examples_Click(object sender, RoutedEventArgs e)
     {
-        PromptSaveIfModified();
+        if (!PromptSaveIfModified()) return;
         var dialog = new OpenFileDialog
         {
             Filter = $"{LocalizationService.T("Common.Filter.TextFile")}|{LocalizationService.T("Common.Filter.AllFiles")}",
@@ -222,30 +222,33 @@ public partial class ScriptHelperWindow : Window
 
     /// <summary>
     /// A script that already has a path is saved without asking. An unnamed script asks first, and
-    /// the save dialog is shown only on Yes.
+    /// the save dialog is shown only on Yes. Returns false when that save is cancelled or fails,
+    /// so the caller keeps the edits.
     /// </summary>
-    private void PromptSaveIfModified()
+    private bool PromptSaveIfModified()
     {
-        if (!_isModified) return;
+        if (!_isModified) return true;
         if (!string.IsNullOrEmpty(_currentPath))
         {
-            SaveScript();
+            return SaveScript();
         }
         else
         {
             if (MessageBox.Show(LocalizationService.T("Script.Msg.ConfirmSaveBeforeContinue"), "Script Helper", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                SaveScript();
+                return SaveScript();
             }
         }
+        return true;
     }
 
     private void ScriptHelperWindow_Closing(object? sender, CancelEventArgs e)
     {
         // The timer is stopped before any prompt, so queued commands are not sent while a save
-        // dialog is open during close.
+        // dialog is open during close; it starts again if the close is cancelled.
         _repeatTimer.Stop();
-        PromptSaveIfModified();
+        e.Cancel = !PromptSaveIfModified();
+        if (e.Cancel && CheckRepeat.IsChecked == true) _repeatTimer.Start();
     }
 
     private void SetModified(bool modified)

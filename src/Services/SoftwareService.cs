@@ -55,7 +55,7 @@ public sealed class SoftwareService
             else SendChunked(content);
 
             // WriteRaw bypasses ComBusy but is dropped if the Monitor holds the link.
-            _serial.WriteRaw("\x1c");            // séparateur de fichier
+            _serial.WriteRaw(FS.ToString());     // séparateur de fichier
             UploadProgress?.Invoke(100);
             return true;
         }

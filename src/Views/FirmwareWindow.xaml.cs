@@ -81,7 +81,7 @@ namespace IxbeRia.Views
             ComboType.Items.Add("ATMEGA328 (auto via USB)");
             // Setting the index here fires SelectionChanged, which sets the panel visibility and
             // the explanation text for the initial family.
-            ComboType.SelectedIndex = 2;   // ST par défaut
+            ComboType.SelectedIndex = TypeSt;   // ST par défaut
 
             TextFwPath.Text = _state.FirmwarePath;
             // The path typed in the box is saved on close even if it was never browsed or used.

@@ -65,10 +65,10 @@ public sealed class SerialService : IDisposable
         {
             // Only the first DataReceived since the last read queues a ReadPending; further events
             // are dropped until ReadPending clears the flag, so bursts cost one dispatch.
-            if (System.Threading.Interlocked.Exchange(ref _rxPending, 1) == 0)
+            if (Interlocked.Exchange(ref _rxPending, 1) == 0)
                 _rxTimer.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ReadPending));
         };
-        Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
+        SystemEvents.PowerModeChanged += OnPowerModeChanged;
     }
 
     void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)
@@ -89,7 +89,7 @@ public sealed class SerialService : IDisposable
     /// SystemEvents is static and would keep this instance alive through the handler; Dispose only
     /// detaches it and leaves the port as is.
     /// </summary>
-    public void Dispose() => Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+    public void Dispose() => SystemEvents.PowerModeChanged -= OnPowerModeChanged;
 
     /// <summary>
     /// Ports série réels, MOINS les ports liés à du Bluetooth.
@@ -208,7 +208,7 @@ public sealed class SerialService : IDisposable
                     _port.Write("\r" + remoteAddress + " sr\r");   // ex. "01 sr"
                     // Blocking wait on the calling thread; with the UI thread, the window freezes
                     // for ports × 2 × searchDelayMs at most. Minimum 1 ms.
-                    System.Threading.Thread.Sleep(Math.Max(1, searchDelayMs));
+                    Thread.Sleep(Math.Max(1, searchDelayMs));
                     // Any reply containing "FD" anywhere is taken as a controller answer.
                     if (_port.ReadExisting().Contains("FD"))       // reponse attendue
                     {
@@ -263,7 +263,7 @@ public sealed class SerialService : IDisposable
     {
         // Flag cleared before reading so data arriving during the read triggers a new dispatch
         // rather than being missed.
-        System.Threading.Interlocked.Exchange(ref _rxPending, 0);
+        Interlocked.Exchange(ref _rxPending, 0);
         RxTimer_Tick(null, EventArgs.Empty);
     }
 

@@ -150,7 +150,7 @@ namespace IxbeRia.Views
             // brush.
             string resKey = color == Colors.Black ? "T.Text" : color == Colors.Gray ? "T.Mute" : color == Colors.Green ? "T.Ok" : color == Colors.Red ? "T.Rx" : null;
             if (resKey != null) run.SetResourceReference(TextElement.ForegroundProperty, resKey);
-            else run.Foreground = new System.Windows.Media.SolidColorBrush(color);
+            else run.Foreground = new SolidColorBrush(color);
             LogParagraph.Inlines.Add(run);
             LogBox.ScrollToEnd();
         }

@@ -292,10 +292,9 @@ public partial class GraphWindow : Window
         var n2 = string.IsNullOrWhiteSpace(_lastData.Var2Name) ? LocalizationService.T("Graph.ColV2.Header") : _lastData.Var2Name;
         HoverTipText.Text = $"t = {q.Time:0.###} ms\n{n1} = {q.V1:0.###}\n{n2} = {q.V2:0.###}";
         // 浮层定位：真实测量大小 + 边界翻转（绘图区内锚到左上角后自动避免越界）
-        var target = new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity);
         // The tip must be measured first, so DesiredSize reflects the new text before it is used
         // for flipping.
-        HoverTip.Measure(target);
+        HoverTip.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         double x = wpf.X + 14, y = wpf.Y + 14;
         // Flip the tip to the left of the cursor when it would overflow the plot. The ActualWidth
         // > 0 check skips flipping before the first layout pass. For example, on a 1000-wide plot

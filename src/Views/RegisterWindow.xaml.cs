@@ -25,7 +25,7 @@ public partial class RegisterWindow : Window
     private readonly ObservableCollection<RegisterEntry> _rows = new();
     private readonly ICollectionView _view;
 
-    public RegisterWindow(SerialService serial, IxbeRia.Models.AppState state)
+    public RegisterWindow(SerialService serial, AppState state)
     {
         InitializeComponent();
         UiScaleService.Attach(this);

@@ -274,7 +274,7 @@ public partial class ScriptHelperWindow : Window
         // redrawn only when the hovered line actually changes.
         int? line = pos is { } p && ScriptBlocks.TryGetBlock(Editor.Document, p.Line, out _, out _)
             ? p.Line
-            : (int?)null;
+            : null;
         if (line == _halo.HoverLine) return;
         _halo.HoverLine = line;
         Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);

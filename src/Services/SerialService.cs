@@ -49,8 +49,6 @@ public sealed class SerialService : IDisposable
     private readonly SerialPort _port = new();
     private readonly DispatcherTimer _rxTimer;
     private int _rxPending;
-    private long _lastTxMs = -1;
-    private static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
     public SerialService()
     {
@@ -265,20 +263,6 @@ public sealed class SerialService : IDisposable
         // rather than being missed.
         Interlocked.Exchange(ref _rxPending, 0);
         RxTimer_Tick(null, EventArgs.Empty);
-    }
-
-    [System.Diagnostics.Conditional("DEBUG")]
-    void LogTx(int n)
-    {
-        _lastTxMs = _clock.ElapsedMilliseconds;
-    }
-    [System.Diagnostics.Conditional("DEBUG")]
-    void LogRx(int n, bool fromEvent)
-    {
-        long now = _clock.ElapsedMilliseconds;
-        // The Conditional attribute removes calls to this in non-DEBUG builds; the arguments are
-        // then not evaluated either.
-        if (_lastTxMs >= 0) { string rt = $" +{now - _lastTxMs} ms depuis TX"; }
     }
 
     void RxTimer_Tick(object? sender, EventArgs e)

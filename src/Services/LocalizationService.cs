@@ -49,7 +49,7 @@ public sealed class LocalizationService : INotifyPropertyChanged
     {
         try
         {
-            var path = Path.Combine(AppContext.BaseDirectory, "Lang", code + ".json");
+            var path = Path.Combine(AppPaths.LangDir, code + ".json");
             // A missing or unreadable language file yields an empty table, so every lookup falls
             // through to French, then to the key itself.
             if (!File.Exists(path)) return new();

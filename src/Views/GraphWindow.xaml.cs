@@ -19,7 +19,7 @@ namespace IxbeRia.Views;
 
 /// <summary>
 /// 串行数据绘图窗口。OSC 方式订阅变量，下载两通道数据并绘制：
-///   默认 —— 时间-变量 图（两条曲线 + 右侧副坐标轴，对应原版）；
+///   默认 —— 时间-变量 图（两条曲线 + 右侧副坐标轴）；
 ///   X-Y —— 变量2 对 变量1 的曲线。
 /// </summary>
 public partial class GraphWindow : Window
@@ -150,7 +150,7 @@ public partial class GraphWindow : Window
         LabelStatus.Text = LocalizationService.T("Graph.Msg.RecordStarted");
     }
 
-    // 显示 / 隐藏表格面板（原版 LbTable）
+    // 显示 / 隐藏表格面板
     private bool _tableVisible = true;
     private double _tableWidth = 280;
 
@@ -200,14 +200,14 @@ public partial class GraphWindow : Window
         {
             // 变量2 对 变量1
             var s = p.Add.Scatter(v1, v2);
-            s.LineWidth = 1;               // 原版：细连线...
+            s.LineWidth = 1;               // 细连线...
             s.MarkerSize = 3;              // ...带数据点
             s.Color = Color.FromHex(ColorBlue);
             s.LegendText = $"{data.Var2Name} = f({data.Var1Name})";
             // Same ordering rule as in the time mode: the left label color set below would be
             // overwritten if it came first.
             ApplyPlotTheme(p);             // 先套主题色（会重置坐标轴色）
-            p.Axes.Left.Label.Text = data.Var2Name;             // 原版：左侧=变量2
+            p.Axes.Left.Label.Text = data.Var2Name;             // 左侧=变量2
             p.Axes.Left.Label.ForeColor = Color.FromHex(ColorBlue);
             p.Axes.Bottom.Label.Text = data.Var1Name;           // 底部=变量1
             if (_rightAxis != null) _rightAxis.Label.Text = "";  // 隐藏副轴标题
